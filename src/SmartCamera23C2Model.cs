@@ -1,0 +1,276 @@
+using System;
+using System.Threading.Tasks;
+using MIRIVO.Bg.CommonHelper;
+using MIRIVO.Bg.CommonLib;
+using MIRIVO.Cross.CommonLib.AppData;
+using MIRIVO.Cross.Logging;
+using MIRIVO.Cross.SmartCamera;
+using MIRIVO.Cross.SmartCamera.Enums;
+using MIRIVO.Cross.SystemControl.Edna;
+using Ixvevo.Bridge.Client.Exceptions;
+
+namespace MIRIVO.Bg.SmartCamera.Model
+{
+    /// <summary>
+    /// Singleton camera model that restores stored settings after logon or unlock and forwards
+    /// posture changes to the companion app over the shared encrypted connection.
+    /// </summary>
+    public class SmartCamera23C2Model : AlderLakeCameraModel, ICameraModel
+    {
+        #region singleton
+
+        private static SmartCamera23C2Model _instance;
+
+        /// <summary>
+        /// The event handlers are attached only when the instance is first created, so repeated
+        /// calls never subscribe them twice. The null check is not locked, so concurrent first
+        /// calls could each create an instance.
+        /// </summary>
+        public static SmartCamera23C2Model GetInstance()
+        {
+            if (_instance == null)
+            {
+                _instance = new SmartCamera23C2Model();
+                ShutterDoorObserver.ShutterDoorEveneHandler += ShutterDoorEventHandler;
+                NotebookShapeObserver.ShapeChangedEventHandler += NotebookShapeChangedEventHandler;
+            }
+
+            return _instance;
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Forwards the new shape to the app as a JSON-serialized, encrypted command. Nothing is
+        /// sent while no connection has been set.
+        /// </summary>
+        private static void NotebookShapeChangedEventHandler(object sender, NotebookShape e)
+        {
+            try
+            {
+                BgLoggingHelper.Log(string.Format("NotebookShapeChangedEventHandler => {0}", e), LoggingLevel.Info);
+
+                if (_connection != null)
+                {
+                    // Fire and forget: the completion handler ignores the result, so a failed send
+                    // is not logged or retried.
+                    var operation = _connection.AppServiceConnection.SendMessageAsync(CryptographyHelper.EncryptCommand("CameraFeature.NoteBookShapeChangedRequest", Newtonsoft.Json.JsonConvert.SerializeObject(e), _publicKey));
+                    operation.Completed += (op, status) => { };
+                }
+            }
+            catch (Exception ex)
+            {
+                BgLoggingHelper.Log("NotebookShapeChangedEventHandler exception " + ex.Message, LoggingLevel.Error);
+            }
+        }
+
+        /// <summary>
+        /// Entry point for logon or unlock. Every exception is swallowed and logged at Info level,
+        /// so callers never see a failure.
+        /// </summary>
+        public async Task LogonOrUnlockResume()
+        {
+            try
+            {
+                await RecoverAllSettings();
+            }
+            catch (Exception ex)
+            {
+                BgLoggingHelper.Log(string.Format("{0}", ex), LoggingLevel.Info);
+            }
+        }
+
+        /// <summary>
+        /// Saves AllowCustomTrigger as true first, then replays the other stored settings only when
+        /// the power-saving review says M1 should be started or stopped. Each group has its own
+        /// catch, so one failing call does not stop the groups before it.
+        /// </summary>
+        public async Task RecoverAllSettings()
+        {
+            BgLoggingHelper.Log("RecoverAllCameraSettings start", LoggingLevel.Info);
+
+            try
+            {
+                var info = SmartCameraStorageDataHelper.GetStorageInfo();
+
+                info.AllowCustomTrigger = true;
+                SmartCameraStorageDataHelper.SetStorageInfo(info);
+                
+                // When this returns false, nothing below is sent to the camera and only the stored
+                // flag change takes effect.
+                if (SmartCameraPowerSavingHelper.ReviewM1SupposedToBeStartedOrStopped())
+                {
+                    await SmartCameraPowerSavingHelper.TrySetM1StartOrStop(false);
+
+                    var shutterDoorStatus = await ShutterDoorObserver.GetStatus();
+
+                    // With the shutter status False, the Try variant is used for human presence.
+                    // Any other status goes through the plain setter.
+                    if (shutterDoorStatus == ShutterDoorStatus.False)
+                        await SmartCameraPowerSavingHelper.TrySetHumanPresence(false);
+                    else
+                        await SmartCameraPowerSavingHelper.SetHumanPresence(false);
+
+                    try
+                    {
+                        var v = info.IsWakeOnApproachOn;
+                        // The cast throws if IsWakeOnApproachOn is a null nullable bool. The local
+                        // catch logs that and recovery goes on.
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetWoaOnOff((bool)v);
+                    }
+                    catch (Exception ex)
+                    {
+                        BgLoggingHelper.Log(string.Format("recover icst got exception {0}", ex), LoggingLevel.Error);
+                    }
+
+                    try
+                    {
+                        try
+                        {
+                            // Removing the handler before adding it keeps exactly one
+                            // subscription, however many times recovery runs.
+                            Microsoft.Win32.SystemEvents.TimeChanged -= SystemEvents_TimeChanged;
+                            Microsoft.Win32.SystemEvents.TimeChanged += SystemEvents_TimeChanged;
+                            // Reads daylight saving from the local clock at recovery time. Later
+                            // clock changes are picked up by SystemEvents_TimeChanged.
+                            bool isDaylightSaving = DateTime.Now.IsDaylightSavingTime();
+                            await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetDaylightSaving(isDaylightSaving);
+                            BgLoggingHelper.Log(string.Format("RecoverAllSettings set daylight saving as {0}", isDaylightSaving), LoggingLevel.Info);
+                        }
+                        catch (HsaClientException hsaException)
+                        {
+                            BgLoggingHelper.Log(string.Format("HResult: {0} - {1}", hsaException.HResult, hsaException), LoggingLevel.Error);
+                            SmartCamHSAConnectionBrokenHandler();
+                        }
+                        catch (Exception ex)
+                        {
+                            BgLoggingHelper.Log(string.Format("SystemEvents_TimeChanged got exception {0}", ex), LoggingLevel.Warning);
+                        }
+
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistance((int)info.ScreenDistanceMm);
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistanceFullNotify(info.IsScreenDistanceReminderOn);
+                        // The screen time reminder is sent as on only when recording is also on.
+                        // For example, recording off with the reminder on sends false, false.
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenTimeNotify(info.IsScreenTimeRecordOn, (info.IsScreenTimeRecordOn && info.IsScreenTimeReminderOn));
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenTimeClock(info.ScreenTimeClock);
+
+                        // Both feature calls block this thread with Wait until they finish. A
+                        // failure reaches the outer catch wrapped in an AggregateException, so it
+                        // is logged by the general handler, not the HsaClientException one. The
+                        // gesture call also waits two seconds inside SetCameraFeature.
+                        var task = Task.Run(async () =>
+                        {
+                            // Throws KeyNotFoundException if the stored dictionary has no
+                            // ShowGestureInputBar entry. That skips the shoulder-surfing step too.
+                            await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.ShowGestureInputBar, isOn = info.GestureEnablingStatus[CameraFeatures.ShowGestureInputBar] });
+                        });
+                        task.Wait();
+
+                        var task1 = Task.Run(async () =>
+                        {
+                            await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(info.IsShoulderSurfingOn, CpuGen.CpuGenAlderLake);
+                        });
+                        task1.Wait();
+                    }
+                    catch (HsaClientException hsaException)
+                    {
+                        BgLoggingHelper.Log(string.Format("HResult: {0} - {1}", hsaException.HResult, hsaException), LoggingLevel.Error);
+                        SmartCamHSAConnectionBrokenHandler();
+                    }
+                    catch (Exception ex)
+                    {
+                        BgLoggingHelper.Log(string.Format("recover altek got exception {0}", ex), LoggingLevel.Error);
+                    }
+                }
+
+                BgLoggingHelper.Log("RecoverAllCameraSettings end", LoggingLevel.Info);
+            }
+            catch (Exception ex)
+            {
+                BgLoggingHelper.Log(string.Format("RecoverAllSettings: {0}", ex), LoggingLevel.Error);
+            }
+        }
+
+        /// <summary>
+        /// Routes one feature change to its backend. Feature names with no case here are ignored.
+        /// </summary>
+        public async Task SetCameraFeature(CameraFeatureSettings settings)
+        {
+            switch (settings.featureName)
+            {
+                case CameraFeatures.ScreenDistance:
+                case CameraFeatures.ScreenTime:
+                    SetIcstFeature(settings);
+                    break;
+                
+                case CameraFeatures.WakeOnApproach:
+                    try
+                    {
+                        // The ICST setting is applied before the SDK call, so it stays applied
+                        // even if SetWoaOnOff fails.
+                        SetIcstFeature(settings);
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetWoaOnOff(settings.isOn);
+                    }
+                    catch (HsaClientException hsaException)
+                    {
+                        BgLoggingHelper.Log(string.Format("HResult: {0} - {1}", hsaException.HResult, hsaException), LoggingLevel.Error);
+                        SmartCamHSAConnectionBrokenHandler();
+                    }
+                    catch (Exception ex)
+                    {
+                        BgLoggingHelper.Log(string.Format("SetWoaOnOff got exception {0}", ex), LoggingLevel.Error);
+                    }
+                    break;
+                
+                case CameraFeatures.ShoulderSurfEvent:
+                    await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(settings.isOn, CpuGen.CpuGenAlderLake);
+                    break;
+
+                case CameraFeatures.HumanPresence:
+                    await SmartCameraPowerSavingHelper.TrySetHumanPresence(settings.isOn);
+                    break;
+
+                case CameraFeatures.M1RePowerPolicy:
+                    await SmartCameraPowerSavingHelper.TrySetM1StartOrStop(settings.isOn);
+                    break;
+
+                case CameraFeatures.CameraTrigger:
+                case CameraFeatures.ShakeOff:
+                case CameraFeatures.ShowGestureInputBar:
+                case CameraFeatures.ShakeOffHalfHidden:
+                    // Waits two seconds, then starts the gesture change without awaiting it. This
+                    // method returns before the change is applied, and any errors from it are not
+                    // observed here.
+                    await Task.Delay(2000);
+                    Task.Run(async () => await SetGestureFeature(settings.featureName, settings.isOn));
+                    break;
+
+                case CameraFeatures.BackgroundConceal:
+                    // A BackgroundConceal request with no conceal settings, or with a mode other
+                    // than blur or hidden, does nothing.
+                    if (settings.bgConcealSettings != null)
+                    {
+                        switch (settings.bgConcealSettings.bgConcealMode)
+                        {
+                            case BackgroundConcealmentMode.BlurMode:
+                                IpuHelper.SetIpuFeature(settings);
+                                break;
+                            case BackgroundConcealmentMode.HiddenMode:
+                                BackgroundReplaceHelper.SetBackgroundReplacement(settings);
+                                break;
+                        }
+                    }
+                    break;
+
+                case CameraFeatures.PrePluggingReference:
+                case CameraFeatures.PrePluggingReferenceRecood:
+                case CameraFeatures.PrePluggingReferenceVerify:
+                case CameraFeatures.PreLogon:
+                case CameraFeatures.PreLogonRecord:
+                case CameraFeatures.PreLogonVerify:
+                    await SetIcstFeatureAdvanced(settings);
+                    break;
+            }
+        }
+    }
+}
