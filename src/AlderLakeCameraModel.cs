@@ -301,7 +301,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 {
                     // Closed: M1 is stopped before human presence, using the Try variants, and the
                     // UI is told the door is closed (True).
-                    case ShutterDoorStatus.CLOSED:
+                    case ShutterDoorStatus.Close:
                         await SmartCameraPowerSavingHelper.TrySetM1StartOrStop(false);
                         await SmartCameraPowerSavingHelper.TrySetHumanPresence(false);
                         if (_connection != null)
@@ -315,7 +315,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                         break;
                     // Opened: presence is set before M1, using the non-Try variants, and the UI is
                     // told False.
-                    case ShutterDoorStatus.OPENED:
+                    case ShutterDoorStatus.Open:
                         await SmartCameraPowerSavingHelper.SetHumanPresence(false);
                         await SmartCameraPowerSavingHelper.SetM1StartOrStop(false);
                         if (_connection != null)
@@ -417,19 +417,19 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 {
                     await SetCameraFeature(new CameraFeatureSettings
                     {
-                        featureName = CameraFeatures.AutoFrame,
+                        featureName = CameraFeatures.AutoFrameAdjustment,
                         isOn = storageInfo.IsAutoFrameOn
                     });
                     
                     await SetCameraFeature(new CameraFeatureSettings
                     {
-                        featureName = CameraFeatures.AutoLight,
+                        featureName = CameraFeatures.LightingCorrection,
                         isOn = storageInfo.IsLightingCorrectionOn
                     });
 
                     await SetCameraFeature(new CameraFeatureSettings
                     {
-                        featureName = CameraFeatures.VideoEffect,
+                        featureName = CameraFeatures.BeautyMode,
                         isOn = storageInfo.IsBeautyModeOn,
                         effectStrength = storageInfo.BeautyModeEffectForADL
                     });
@@ -448,8 +448,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
                     var shutterDoorStatus = await ShutterDoorObserver.GetStatus();
                     // With the shutter closed, the Try variant is used, matching
-                    // ShutterDoorEventHandler's CLOSED path.
-                    if (shutterDoorStatus == ShutterDoorStatus.CLOSED)
+                    // ShutterDoorEventHandler's Close path.
+                    if (shutterDoorStatus == ShutterDoorStatus.Close)
                     {
                         await SmartCameraPowerSavingHelper.TrySetHumanPresence(false);
                     }
@@ -640,9 +640,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
                     }
                     break;
 
-                case CameraFeatures.VideoEffect:
-                case CameraFeatures.AutoFrame:
-                case CameraFeatures.AutoLight:
+                case CameraFeatures.BeautyMode:
+                case CameraFeatures.AutoFrameAdjustment:
+                case CameraFeatures.LightingCorrection:
                 case CameraFeatures.FramingHDR:
                     IpuHelper.SetIpuFeature(settings);
                     break;
@@ -670,10 +670,10 @@ namespace MIRIVO.Bg.SmartCamera.Model
                     {
                         switch (settings.bgConcealSettings.bgConcealMode)
                         {
-                            case BackgroundConcealmentMode.Blur:
+                            case BackgroundConcealmentMode.BackgroundBlur:
                                 IpuHelper.SetIpuFeature(settings);
                                 break;
-                            case BackgroundConcealmentMode.Replace:
+                            case BackgroundConcealmentMode.BackgroundReplacement:
                                 BackgroundReplaceHelper.SetBackgroundReplacement(settings);
                                 break;
                         }
@@ -993,7 +993,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
         protected static void SmartCamHSAConnectionBrokenHandler()
         {
             Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.CloseRPCConnection();
-            _crossModulesobserver.Publish(CrossModulesObserver.CrossModulesObserverEvent.HSA_CONNECT_BROKEN);
+            _crossModulesobserver.Publish(CrossModulesObserver.CrossModulesObserverEvent.SmartCamHSAConnectionBroken);
         }
 
     }

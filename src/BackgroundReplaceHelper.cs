@@ -66,12 +66,14 @@ namespace MIRIVO.Bg.SmartCamera.Model
         /// <summary>
         /// Applies the EXIF orientation (tag 274) so the pixels are upright, then drops the tag so
         /// it is not applied twice. Values outside 1 to 8, and value 1, leave the image as it is.
+        /// The copy returned is full HD.
         /// </summary>
         private static Bitmap Get0DegreeBitmap(string sourceImagePath)
         {
-            using (Stream fs = File.Open(sourceImagePath, FileMode.Open))
+            // Loaded from the file, since libgdiplus reads the EXIF tags of a file but not of a
+            // stream.
+            using (System.Drawing.Image image = System.Drawing.Image.FromFile(sourceImagePath))
             {
-                System.Drawing.Image image = System.Drawing.Image.FromStream(fs);
                 var prop = image.PropertyItems;
                 int orientationTag = 274;
                 if (Array.IndexOf(image.PropertyIdList, orientationTag) > -1)
@@ -111,9 +113,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
                     }
                 }
-                // The copy is taken before the stream closes, because an Image loaded from a
-                // stream needs that stream to stay open.
-                var output = new Bitmap(image);
+                // The copy is taken before the image is disposed, which frees the file. It is
+                // scaled to full HD, the only size the IPU takes.
+                var output = new Bitmap(image, _fhdWidth, _fhdHeight);
                 return output;
             }
         }

@@ -111,7 +111,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 // restore auto frame
                 var autoFrameSettings = new CameraFeatureSettings
                 {
-                    featureName = CameraFeatures.AutoFrame,
+                    featureName = CameraFeatures.AutoFrameAdjustment,
                     isOn = storageToRestore.IsAutoFrameOn
                 };
                 await SetCameraFeature(autoFrameSettings);
@@ -119,7 +119,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 // restore lighting correction
                 var lightingFixSettings = new CameraFeatureSettings
                 {
-                    featureName = CameraFeatures.IlluminationFix,
+                    featureName = CameraFeatures.LightingCorrection,
                     isOn = storageToRestore.IsLightingCorrectionOn
                 };
                 await SetCameraFeature(lightingFixSettings);
@@ -146,7 +146,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 // restore background concealment
                 var backgroundConcealSettings = new CameraFeatureSettings
                 {
-                    featureName = CameraFeatures.BackgroundConcealment,
+                    featureName = CameraFeatures.BackgroundReplacement,
                     isOn = storageToRestore.IsBackgroundBlurOrReplacementOn,
                     bgConcealSettings = new BackgroundConcealmentSettings
                     {
@@ -178,12 +178,12 @@ namespace MIRIVO.Bg.SmartCamera.Model
             switch (settings.featureName)
             {
                 case CameraFeatures.BeautyMode:
-                case CameraFeatures.AutoFrame:
-                case CameraFeatures.IlluminationFix:
+                case CameraFeatures.AutoFrameAdjustment:
+                case CameraFeatures.LightingCorrection:
                 case CameraFeatures.EyeGazeCorrection:
                     IpuHelper.SetIpuFeature(settings);
                     break;
-                case CameraFeatures.BackgroundConcealment:
+                case CameraFeatures.BackgroundReplacement:
                     // Without concealment settings, or with a mode other than blur or replacement,
                     // nothing is applied, even when isOn is false.
                     if (settings.bgConcealSettings != null)

@@ -104,9 +104,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
                     var shutterDoorStatus = await ShutterDoorObserver.GetStatus();
 
-                    // With the shutter status False, the Try variant is used for human presence.
+                    // With the shutter status Close, the Try variant is used for human presence.
                     // Any other status goes through the plain setter.
-                    if (shutterDoorStatus == ShutterDoorStatus.False)
+                    if (shutterDoorStatus == ShutterDoorStatus.Close)
                         await SmartCameraPowerSavingHelper.TrySetHumanPresence(false);
                     else
                         await SmartCameraPowerSavingHelper.SetHumanPresence(false);
@@ -161,14 +161,14 @@ namespace MIRIVO.Bg.SmartCamera.Model
                         var task = Task.Run(async () =>
                         {
                             // Throws KeyNotFoundException if the stored dictionary has no
-                            // ShowGestureInputBar entry. That skips the shoulder-surfing step too.
-                            await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.ShowGestureInputBar, isOn = info.GestureEnablingStatus[CameraFeatures.ShowGestureInputBar] });
+                            // GestureMute entry. That skips the shoulder-surfing step too.
+                            await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.GestureMute, isOn = info.GestureEnablingStatus[CameraFeatures.GestureMute] });
                         });
                         task.Wait();
 
                         var task1 = Task.Run(async () =>
                         {
-                            await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(info.IsShoulderSurfingOn, CpuGen.CpuGenAlderLake);
+                            await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(info.IsShoulderSurfingOn, CpuGen.AlderLake);
                         });
                         task1.Wait();
                     }
@@ -198,8 +198,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
         {
             switch (settings.featureName)
             {
-                case CameraFeatures.ScreenDistance:
-                case CameraFeatures.ScreenTime:
+                case CameraFeatures.AdaptiveDimming:
+                case CameraFeatures.WalkAwayLock:
                     SetIcstFeature(settings);
                     break;
                 
@@ -222,22 +222,22 @@ namespace MIRIVO.Bg.SmartCamera.Model
                     }
                     break;
                 
-                case CameraFeatures.ShoulderSurfEvent:
-                    await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(settings.isOn, CpuGen.CpuGenAlderLake);
+                case CameraFeatures.ShoulderSurfingEnhancedEventNotify:
+                    await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(settings.isOn, CpuGen.AlderLake);
                     break;
 
-                case CameraFeatures.HumanPresence:
+                case CameraFeatures.PresenceSensorApi:
                     await SmartCameraPowerSavingHelper.TrySetHumanPresence(settings.isOn);
                     break;
 
-                case CameraFeatures.M1RePowerPolicy:
+                case CameraFeatures.PresenceSensorTurnOnOff:
                     await SmartCameraPowerSavingHelper.TrySetM1StartOrStop(settings.isOn);
                     break;
 
-                case CameraFeatures.CameraTrigger:
-                case CameraFeatures.ShakeOff:
-                case CameraFeatures.ShowGestureInputBar:
-                case CameraFeatures.ShakeOffHalfHidden:
+                case CameraFeatures.AirGesturePauseResume:
+                case CameraFeatures.AirGestureNextPrevious:
+                case CameraFeatures.GestureMute:
+                case CameraFeatures.AirGestureAutoFrame:
                     // Waits two seconds, then starts the gesture change without awaiting it. This
                     // method returns before the change is applied, and any errors from it are not
                     // observed here.
@@ -245,29 +245,29 @@ namespace MIRIVO.Bg.SmartCamera.Model
                     Task.Run(async () => await SetGestureFeature(settings.featureName, settings.isOn));
                     break;
 
-                case CameraFeatures.BackgroundConceal:
-                    // A BackgroundConceal request with no conceal settings, or with a mode other
-                    // than blur or hidden, does nothing.
+                case CameraFeatures.BackgroundReplacement:
+                    // A BackgroundReplacement request with no conceal settings, or with a mode other
+                    // than blur or replacement, does nothing.
                     if (settings.bgConcealSettings != null)
                     {
                         switch (settings.bgConcealSettings.bgConcealMode)
                         {
-                            case BackgroundConcealmentMode.BlurMode:
+                            case BackgroundConcealmentMode.BackgroundBlur:
                                 IpuHelper.SetIpuFeature(settings);
                                 break;
-                            case BackgroundConcealmentMode.HiddenMode:
+                            case BackgroundConcealmentMode.BackgroundReplacement:
                                 BackgroundReplaceHelper.SetBackgroundReplacement(settings);
                                 break;
                         }
                     }
                     break;
 
-                case CameraFeatures.PrePluggingReference:
-                case CameraFeatures.PrePluggingReferenceRecood:
-                case CameraFeatures.PrePluggingReferenceVerify:
-                case CameraFeatures.PreLogon:
-                case CameraFeatures.PreLogonRecord:
-                case CameraFeatures.PreLogonVerify:
+                case CameraFeatures.ExternalMonitorSupportAdaptiveDimming:
+                case CameraFeatures.ExternalMonitorSupportWalkAwayLock:
+                case CameraFeatures.ExternalMonitorSupportWakeOnApproach:
+                case CameraFeatures.WALTimeToDim:
+                case CameraFeatures.ADLTimeToDim:
+                case CameraFeatures.WALTimeToLock:
                     await SetIcstFeatureAdvanced(settings);
                     break;
             }

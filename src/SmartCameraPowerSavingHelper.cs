@@ -93,9 +93,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
             // features, so M1 runs whenever presence detection is wanted.
             var storage = SmartCameraStorageDataHelper.GetStorageInfo();
             return storage.IsAdaptiveDimmingOn || storage.IsWalkAwayLockOn || storage.IsWakeOnApproachOn || storage.IsScreenDistanceReminderOn ||
-                storage.IsScreenTimeRecordOn || storage.IsShoulderSurfingOn || storage.GestureEnablingStatus[CameraFeatures.TouchlessControl]
-                || storage.GestureEnablingStatus[CameraFeatures.TouchlessScroll] || storage.GestureEnablingStatus[CameraFeatures.AirTap]
-                || storage.GestureEnablingStatus[CameraFeatures.CaptureGesture];
+                storage.IsScreenTimeRecordOn || storage.IsShoulderSurfingOn || storage.GestureEnablingStatus[CameraFeatures.AirGesturePauseResume]
+                || storage.GestureEnablingStatus[CameraFeatures.AirGestureNextPrevious] || storage.GestureEnablingStatus[CameraFeatures.AirGestureAutoFrame]
+                || storage.GestureEnablingStatus[CameraFeatures.GestureMute];
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                             }
                             catch (Exception e)
                             {
-                                BgLoggingHelper.Log(string.Format("StartNTServiceAsync({0}) got exception {1}", _contextSensingServiceName, e), LoggingLevel.Warn);
+                                BgLoggingHelper.Log(string.Format("StartNTServiceAsync({0}) got exception {1}", _contextSensingServiceName, e), LoggingLevel.Warning);
                                 return false;
                             }
                             // RUNNING is both the bypass and the desired value, so either code
@@ -356,7 +356,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                         }
                         else
                         {
-                            BgLoggingHelper.Log(string.Format("waiting {0} status= {1}", _contextSensingServiceName, ret), LoggingLevel.Warn);
+                            BgLoggingHelper.Log(string.Format("waiting {0} status= {1}", _contextSensingServiceName, ret), LoggingLevel.Warning);
                         }
 
                     }
@@ -388,7 +388,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                             }
                             catch (Exception e)
                             {
-                                BgLoggingHelper.Log(string.Format("StartNTServiceAsync({0}) got exception {1}", _contextSensingServiceName, e), LoggingLevel.Warn);
+                                BgLoggingHelper.Log(string.Format("StartNTServiceAsync({0}) got exception {1}", _contextSensingServiceName, e), LoggingLevel.Warning);
                                 return false;
                             }
 

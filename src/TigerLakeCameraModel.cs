@@ -139,7 +139,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 case CameraFeatures.LightingCorrection:
                     IpuHelper.SetIpuFeature(settings);
                     break;
-                case CameraFeatures.ShoulderSurfing:
+                case CameraFeatures.ShoulderSurfingEnhancedEventNotify:
                     await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(settings.isOn, CpuGen.TGL);
                     break;
                 case CameraFeatures.SmartPowerSaving:
@@ -218,7 +218,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 await SmartCameraHelper.SetScreenTimeNotify(storageInfo.IsScreenTimeRecordOn, storageInfo.IsScreenTimeRecordOn && storageInfo.IsScreenTimeReminderOn);
                 await SmartCameraHelper.SetScreenTimeClock(storageInfo.ScreenTimeClock);
                 // Shoulder surfing is restored last, after every other setting has been applied.
-                await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.ShoulderSurfing, isOn = storageInfo.IsShoulderSurfingOn });
+                await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.ShoulderSurfingEnhancedEventNotify, isOn = storageInfo.IsShoulderSurfingOn });
                 BgLoggingHelper.Log("RecoverAllCameraSettings end", LoggingLevel.Info);
             }
             catch (HsaClientException ex)
@@ -259,7 +259,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 // Accumulated time is saved and shoulder surfing is turned off before Stop. Other
                 // features are left as they are and are reapplied by RecoverAllSettings on resume.
                 await SmartCameraHelper.SaveAccumulatedTime();
-                await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.ShoulderSurfing, isOn = false });
+                await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.ShoulderSurfingEnhancedEventNotify, isOn = false });
                 await SmartCameraHelper.Stop();
             }
             catch (HsaClientException ex)

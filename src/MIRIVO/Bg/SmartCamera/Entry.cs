@@ -201,11 +201,11 @@ namespace MIRIVO.Bg.SmartCamera
                     }
 
                     // The storage read and the privacy panel call above run before the lock is
-                    // taken. Only the shutter change and what follows are serialized.
+                    // taken. Only the detection change and what follows are serialized.
                     await _locker.WaitAsync();
                     await _cameraModel.SetCameraFeature(new CameraFeatureSettings
                     {
-                        featureName = CameraFeatures.PrivacyShutter,
+                        featureName = CameraFeatures.ShoulderSurfingEnhancedEventNotify,
                         isOn = false
                     });
                     // ContentType was checked to be bool above. True means snooze, and false means
@@ -309,7 +309,7 @@ namespace MIRIVO.Bg.SmartCamera
             {
                 await _cameraModel.SetCameraFeature(new CameraFeatureSettings
                 {
-                    featureName = CameraFeatures.ShoulderSurfingLandmarksDetection,
+                    featureName = CameraFeatures.ShoulderSurfingEnhancedEventNotify,
                     isOn = isShoulderSurfingOn
                 });
             }

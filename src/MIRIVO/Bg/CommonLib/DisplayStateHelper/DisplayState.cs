@@ -1,0 +1,8 @@
+namespace MIRIVO.Bg.CommonLib.DisplayStateHelper
+{
+    public enum DisplayState
+    {
+        Active,
+        Idle
+    }
+}

@@ -1,0 +1,7 @@
+namespace MIRIVO.Cross.CommonLib.Notification
+{
+    public enum ToastNotificationLaunchId
+    {
+        CameraShoulderSurfing
+    }
+}

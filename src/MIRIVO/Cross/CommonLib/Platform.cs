@@ -1,0 +1,11 @@
+namespace MIRIVO.Cross.CommonLib
+{
+    public enum Platform
+    {
+        Unknown,
+        Frozone,
+        Houston,
+        Mordor,
+        TigerLake
+    }
+}

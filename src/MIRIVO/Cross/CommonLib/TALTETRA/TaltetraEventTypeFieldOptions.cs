@@ -1,0 +1,7 @@
+namespace MIRIVO.Cross.CommonLib.TALTETRA
+{
+    public enum TaltetraEventTypeFieldOptions
+    {
+        FunctionUsage
+    }
+}

@@ -1,0 +1,8 @@
+namespace MIRIVO.Cross.SmartCamera
+{
+    public enum BackgroundConcealmentMode
+    {
+        BackgroundBlur,
+        BackgroundReplacement
+    }
+}

@@ -1,0 +1,8 @@
+namespace MIRIVO.Cross.SmartCamera.Enums
+{
+    public enum CpuGen
+    {
+        TGL,
+        AlderLake
+    }
+}

@@ -1,0 +1,8 @@
+namespace MIRIVO.Cross.SmartCamera
+{
+    public enum ShutterDoorStatus
+    {
+        Open,
+        Close
+    }
+}
