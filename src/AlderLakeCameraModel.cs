@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using MIRIVO.Bg.CommonHelper;
@@ -280,6 +281,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
         /// <summary>
         /// The shutter door handler is registered only when the single instance is first created.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static AlderLakeCameraModel GetInstance()
         {
             if (_instance == null)
@@ -671,6 +673,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                         switch (settings.bgConcealSettings.bgConcealMode)
                         {
                             case BackgroundConcealmentMode.BackgroundBlur:
+                                settings.featureName = CameraFeatures.BackgroundBlur;
                                 IpuHelper.SetIpuFeature(settings);
                                 break;
                             case BackgroundConcealmentMode.BackgroundReplacement:
@@ -953,6 +956,10 @@ namespace MIRIVO.Bg.SmartCamera.Model
             {
                 BgLoggingHelper.Log($"HResult: {hsaEx.HResult} - {hsaEx}", LoggingLevel.Error);
                 SmartCamHSAConnectionBrokenHandler();
+            }
+            catch (Exception ex)
+            {
+                BgLoggingHelper.Log($"GestureEventHandler got exception: {ex}", LoggingLevel.Critical);
             }
         }
 

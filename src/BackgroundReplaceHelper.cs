@@ -233,7 +233,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
         /// <summary>
         /// The native call always receives the managed array. The unmanaged copy is made and freed
-        /// around it, and Marshal.Copy throws if the array is shorter than the full HD NV12 size.
+        /// around it, and Marshal.Copy throws if the array is shorter than the full HD NV12 size;
+        /// the copy is freed then too.
         /// </summary>
         private static long ReplaceBackground(uint onOff, byte[] nv12Img)
         {
@@ -241,9 +242,15 @@ namespace MIRIVO.Bg.SmartCamera.Model
             if (onOff == 1)
             {
                 IntPtr test = Marshal.AllocHGlobal(standardIpuAcceptImageSize);
-                Marshal.Copy(nv12Img, 0, test, standardIpuAcceptImageSize);
-                res = SetIpuBackgroundReplacement(onOff, nv12Img);
-                Marshal.FreeHGlobal(test);
+                try
+                {
+                    Marshal.Copy(nv12Img, 0, test, standardIpuAcceptImageSize);
+                    res = SetIpuBackgroundReplacement(onOff, nv12Img);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(test);
+                }
             }
             else
             {

@@ -4,6 +4,7 @@ using MIRIVO.Cross.CommonLib.AppData;
 using MIRIVO.Cross.Logging;
 using MIRIVO.Cross.SmartCamera;
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace MIRIVO.Bg.SmartCamera.Model
@@ -27,6 +28,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
         /// Get instance
         /// </summary>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static IpuOnlyCameraModel GetInstance()
         {
             if (_instance == null)
@@ -191,6 +193,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                         switch (settings.bgConcealSettings.bgConcealMode)
                         {
                             case BackgroundConcealmentMode.BackgroundBlur:
+                                settings.featureName = CameraFeatures.BackgroundBlur;
                                 IpuHelper.SetIpuFeature(settings);
                                 break;
                             case BackgroundConcealmentMode.BackgroundReplacement:

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MIRIVO.Bg.CommonHelper;
 using MIRIVO.Bg.CommonLib;
@@ -23,9 +24,10 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
         /// <summary>
         /// The event handlers are attached only when the instance is first created, so repeated
-        /// calls never subscribe them twice. The null check is not locked, so concurrent first
-        /// calls could each create an instance.
+        /// calls never subscribe them twice. The check runs under the method's lock, so concurrent
+        /// first calls create one instance.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static SmartCamera23C2Model GetInstance()
         {
             if (_instance == null)
@@ -253,6 +255,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                         switch (settings.bgConcealSettings.bgConcealMode)
                         {
                             case BackgroundConcealmentMode.BackgroundBlur:
+                                settings.featureName = CameraFeatures.BackgroundBlur;
                                 IpuHelper.SetIpuFeature(settings);
                                 break;
                             case BackgroundConcealmentMode.BackgroundReplacement:

@@ -120,10 +120,10 @@ namespace MIRIVO.Bg.SmartCamera.Model
             try
             {
                 BgLoggingHelper.Log(string.Format("Human Presence set to = {0}", state), LoggingLevel.Normal);
-                // Unlike TrySetHumanPresence this always sends. The cache is written before the
-                // call, so after a throw it still holds the requested value.
-                _humanPresenceEnabling = state;
+                // Unlike TrySetHumanPresence this always sends. The cache is written only after
+                // the call succeeds, so after a throw the next call sends again.
                 await SmartCameraHelper.SetHumanPresenceOnOff(state);
+                _humanPresenceEnabling = state;
             }
             catch (HsaClientException e)
             {
@@ -157,8 +157,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
                 if (_humanPresenceEnabling != noReviewStorage)
                 {
+                    await SmartCameraHelper.SetHumanPresenceOnOff(noReviewStorage);
                     _humanPresenceEnabling = noReviewStorage;
-                    await SmartCameraHelper.SetHumanPresenceOnOff((bool)_humanPresenceEnabling);
                     BgLoggingHelper.Log(string.Format("TrySetHumanPresence set Human Presence set to = {0}", _humanPresenceEnabling), LoggingLevel.Normal);
                     bret = true;
                 }
@@ -188,11 +188,11 @@ namespace MIRIVO.Bg.SmartCamera.Model
             try
             {
                 // The call is skipped when the cached state already matches. Other exceptions are
-                // logged at Normal level and swallowed.
+                // logged at Normal level and swallowed; the cache is written only after the call
+                // succeeds, so the next call tries again.
                 if (_m1Status != start)
                 {
-                    _m1Status = start;
-                    if (_m1Status == true)
+                    if (start)
                     {
                         await SmartCameraHelper.Start();
                     }
@@ -200,6 +200,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                     {
                         await SmartCameraHelper.Stop();
                     }
+                    _m1Status = start;
                 }
             }
             catch (HsaClientException e)
@@ -235,9 +236,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
             {
                 if (_m1Status != noReviewStorage)
                 {
-                    _m1Status = noReviewStorage;
-                    if (_m1Status == true) await SmartCameraHelper.Start();
+                    if (noReviewStorage) await SmartCameraHelper.Start();
                     else await SmartCameraHelper.Stop();
+                    _m1Status = noReviewStorage;
                     BgLoggingHelper.Log(string.Format("TryM1Start set M1 status  set to = {0}", _m1Status), LoggingLevel.Normal);
                     bret = true;
                 }
@@ -479,6 +480,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 {
                     BgLoggingHelper.Log(string.Format("HResult: {0} - {1}", e.HResult, e), LoggingLevel.Error);
                     ntHSAConnectionBrokenHandler();
+                    // A failed read counts as a poll, so the wait still ends at the timeout.
+                    await Task.Delay(interval);
+                    usingTime += interval;
                 }
                 catch (Exception e)
                 {

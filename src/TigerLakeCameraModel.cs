@@ -10,6 +10,7 @@ using Ixvevo.Bridge.Client.Exceptions;
 using Ixvevo.Bridge.Client.SDKs.SmartCameraSdk;
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Windows.ApplicationModel.AppService;
 using Windows.Foundation;
@@ -72,6 +73,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
         private static TigerLakeCameraModel _instance = null;
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static TigerLakeCameraModel GetInstance()
         {
             if (_instance == null)

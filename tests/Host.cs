@@ -185,6 +185,8 @@ namespace Tests
             PutInFront((uint)app.Id);
         }
 
+        public static SemaphoreSlim EntryLock => (SemaphoreSlim)typeof(Entry).GetField("_locker", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
         public static string IpuLastCall()
         {
             return Marshal.PtrToStringAnsi(IpuLastCallPointer());

@@ -105,6 +105,28 @@ namespace Tests
             Assert.Contains("SmartCameraHelper.SetShoulderSurfingEnhancedNotify(False)", Host.CallsSince(mark));
             Host.Field<System.Timers.Timer>(entry, "_snoozeTimer").Interval = 100;
             Host.Eventually(() => Host.CallsSince(mark).Contains("SmartCameraHelper.SetShoulderSurfingEnhancedNotify(True)"));
+
+            // While a gesture request holds the lock, the timer's call waits for it, and an action
+            // that meets damaged settings leaves the lock with its holder.
+            var first = Host.Field<System.Timers.Timer>(entry, "_snoozeTimer");
+            Host.SendShoulderSurfingAction(true);
+            Host.Eventually(() => Host.Field<System.Timers.Timer>(entry, "_snoozeTimer") is System.Timers.Timer timer && timer != first);
+            Host.Request(new CameraFeatureSettings { featureName = CameraFeatures.GestureMute, isOn = true });
+            Host.Eventually(() => Host.EntryLock.CurrentCount == 0);
+            var held = Host.Mark();
+            Host.Field<System.Timers.Timer>(entry, "_snoozeTimer").Interval = 100;
+            Host.Settle();
+            Assert.DoesNotContain("SmartCameraHelper.SetShoulderSurfingEnhancedNotify(True)", Host.CallsSince(held));
+            Host.Eventually(() => Host.CallsSince(held).Contains("SmartCameraHelper.SetShoulderSurfingEnhancedNotify(True)"));
+            Host.Eventually(() => Host.EntryLock.CurrentCount == 1);
+            Host.Request(new CameraFeatureSettings { featureName = CameraFeatures.GestureMute, isOn = false });
+            Host.Eventually(() => Host.EntryLock.CurrentCount == 0);
+            File.WriteAllText(Path.Combine(Host.DataFolder, "MIRIVO", "SmartCamera.json"), "{\"IsShoulderSurfingOn\": tr");
+            Host.SendShoulderSurfingAction(true);
+            Host.Settle();
+            Assert.Equal(0, Host.EntryLock.CurrentCount);
+            Host.Eventually(() => Host.EntryLock.CurrentCount == 1);
+            Host.Settle();
         }
 
         [Fact]
@@ -206,6 +228,9 @@ namespace Tests
             Host.Eventually(() => Host.IpuLastCall().StartsWith("IpuLib SetIpuBackgroundReplacement on 1, 3110400 bytes"));
             Host.Request(new CameraFeatureSettings { featureName = CameraFeatures.BackgroundReplacement, isOn = false, bgConcealSettings = replacement });
             Host.Eventually(() => Host.IpuLastCall() == "IpuLib SetIpuBackgroundReplacement on 0");
+            var blur = new BackgroundConcealmentSettings { bgConcealMode = BackgroundConcealmentMode.BackgroundBlur };
+            Host.Request(new CameraFeatureSettings { featureName = CameraFeatures.BackgroundReplacement, isOn = true, bgConcealSettings = blur });
+            Host.Eventually(() => Host.IpuLastCall() == "IpuLib TuneIpu feature 1, on 1, level 0");
         }
 
         [Fact]

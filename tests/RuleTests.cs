@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Ixvevo.Bridge.Client;
 using Ixvevo.Bridge.Client.SDKs.SmartCameraSdk;
 using Ixvevo.Bridge.Client.SDKs.WindowsNTSDK;
 using MIRIVO.Bg.SmartCamera.Model;
@@ -121,6 +122,12 @@ namespace Tests
             Assert.False(await SmartCameraPowerSavingHelper.TrySetHumanPresence(true));
             await SmartCameraPowerSavingHelper.SetHumanPresence(true);
             Assert.Equal(new[] { "SmartCameraHelper.SetHumanPresenceOnOff(True)", "SmartCameraHelper.SetHumanPresenceOnOff(True)" }, Host.CallsSince(mark));
+
+            // A send that fails on a broken link leaves the state unapplied, so the next try sends.
+            Host.Store(new SmartCameraStorageData());
+            HsaBridge.Break();
+            Assert.False(await SmartCameraPowerSavingHelper.TrySetHumanPresence(false));
+            Assert.True(await SmartCameraPowerSavingHelper.TrySetHumanPresence(false));
         }
 
         [Fact]
@@ -139,6 +146,12 @@ namespace Tests
             Host.Store(new SmartCameraStorageData { IsShoulderSurfingOn = true });
             Assert.True(SmartCameraPowerSavingHelper.ReviewM1SupposedToBeStartedOrStopped());
             Assert.False(SmartCameraPowerSavingHelper.ReviewContextSensingServiceSupposedStatus());
+
+            // A stop that fails on a broken link leaves M1 running, so the next try stops it.
+            Host.Store(new SmartCameraStorageData());
+            HsaBridge.Break();
+            Assert.False(await SmartCameraPowerSavingHelper.TrySetM1StartOrStop(false));
+            Assert.True(await SmartCameraPowerSavingHelper.TrySetM1StartOrStop(false));
         }
 
         [Fact]

@@ -193,6 +193,7 @@ namespace MIRIVO.Bg.SmartCamera
                 // asynchronously wait to enter the Semaphore. If no-one has been granted access to the Semaphore, code execution will proceed, otherwise this thread waits here until the semaphore is released 
                 try
                 {
+                    await _locker.WaitAsync();
                     var cameraData = SmartCameraStorageDataHelper.GetStorageInfo();
                     if (cameraData.ShoulderSurfingReminderEffect ==
                     MIRIVO.Cross.SmartCamera.ShoulderSurfingReminderEffect.AlwaysShowPrivacyPanel)
@@ -200,9 +201,6 @@ namespace MIRIVO.Bg.SmartCamera
                         ShoulderSurfingFeatureHelper.PrivacyPanelWorksWhenSSOut();
                     }
 
-                    // The storage read and the privacy panel call above run before the lock is
-                    // taken. Only the detection change and what follows are serialized.
-                    await _locker.WaitAsync();
                     await _cameraModel.SetCameraFeature(new CameraFeatureSettings
                     {
                         featureName = CameraFeatures.ShoulderSurfingEnhancedEventNotify,
@@ -302,16 +300,28 @@ namespace MIRIVO.Bg.SmartCamera
         }
         private async void SnoozeTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            // Storage is read again when the timer fires, so a turn-off made during the snooze
-            // keeps detection from coming back on.
-            var isShoulderSurfingOn = SmartCameraStorageDataHelper.GetStorageInfo().IsShoulderSurfingOn;
-            if (isShoulderSurfingOn)
+            try
             {
-                await _cameraModel.SetCameraFeature(new CameraFeatureSettings
+                await _locker.WaitAsync();
+                // Storage is read again when the timer fires, so a turn-off made during the snooze
+                // keeps detection from coming back on.
+                var isShoulderSurfingOn = SmartCameraStorageDataHelper.GetStorageInfo().IsShoulderSurfingOn;
+                if (isShoulderSurfingOn)
                 {
-                    featureName = CameraFeatures.ShoulderSurfingEnhancedEventNotify,
-                    isOn = isShoulderSurfingOn
-                });
+                    await _cameraModel.SetCameraFeature(new CameraFeatureSettings
+                    {
+                        featureName = CameraFeatures.ShoulderSurfingEnhancedEventNotify,
+                        isOn = isShoulderSurfingOn
+                    });
+                }
+            }
+            catch (Exception exception)
+            {
+                BgLoggingHelper.Log(string.Format("{0}", exception), LoggingLevel.Error);
+            }
+            finally
+            {
+                _locker.Release();
             }
         }
         public void CancelSnoozeTimer(ElapsedEventHandler delegateFunc)
