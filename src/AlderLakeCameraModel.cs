@@ -559,8 +559,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                             BgLoggingHelper.Log($"SystemEvents_TimeChanged got exception {ex}", LoggingLevel.Warning);
                         }
 
-                        // The stored distance is narrowed to Int32 for the SDK.
-                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistance((Int32)storageInfo.ScreenDistanceMm);
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistance(storageInfo.ScreenDistanceMm);
 
                         await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistanceFullNotify(storageInfo.IsScreenDistanceReminderOn);
 

@@ -74,7 +74,6 @@ namespace MIRIVO.Bg.SmartCamera.Model
             // stream.
             using (System.Drawing.Image image = System.Drawing.Image.FromFile(sourceImagePath))
             {
-                var prop = image.PropertyItems;
                 int orientationTag = 274;
                 if (Array.IndexOf(image.PropertyIdList, orientationTag) > -1)
                 {
@@ -143,9 +142,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 {
                     Color pixel = bitmap.GetPixel(col, row);
                     // Values are clamped to 0..255 and truncated, not rounded, when cast to byte.
-                    double y = (double)pixel.R * 0.299 + (double)pixel.G * 0.587 + (double)pixel.B * 0.114;
-                    double u = (double)pixel.R * -0.168736 + (double)pixel.G * -0.331264 + (double)pixel.B * 0.5 + 128;
-                    double v = (double)pixel.R * 0.5 + (double)pixel.G * -0.418688 + (double)pixel.B * -0.081312 + 128;
+                    double y = pixel.R * 0.299 + pixel.G * 0.587 + pixel.B * 0.114;
+                    double u = pixel.R * -0.168736 + pixel.G * -0.331264 + pixel.B * 0.5 + 128;
+                    double v = pixel.R * 0.5 + pixel.G * -0.418688 + pixel.B * -0.081312 + 128;
                     if (y < 0) { y = 0; }
                     if (y > 255) { y = 255; }
                     if (u < 0) { u = 0; }

@@ -115,10 +115,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
                     try
                     {
-                        var v = info.IsWakeOnApproachOn;
-                        // The cast throws if IsWakeOnApproachOn is a null nullable bool. The local
-                        // catch logs that and recovery goes on.
-                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetWoaOnOff((bool)v);
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetWoaOnOff(info.IsWakeOnApproachOn);
                     }
                     catch (Exception ex)
                     {
@@ -149,7 +146,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                             BgLoggingHelper.Log(string.Format("SystemEvents_TimeChanged got exception {0}", ex), LoggingLevel.Warning);
                         }
 
-                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistance((int)info.ScreenDistanceMm);
+                        await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistance(info.ScreenDistanceMm);
                         await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetScreenDistanceFullNotify(info.IsScreenDistanceReminderOn);
                         // The screen time reminder is sent as on only when recording is also on.
                         // For example, recording off with the reminder on sends false, false.
@@ -160,19 +157,17 @@ namespace MIRIVO.Bg.SmartCamera.Model
                         // failure reaches the outer catch wrapped in an AggregateException, so it
                         // is logged by the general handler, not the HsaClientException one. The
                         // gesture call also waits two seconds inside SetCameraFeature.
-                        var task = Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             // Throws KeyNotFoundException if the stored dictionary has no
                             // GestureMute entry. That skips the shoulder-surfing step too.
                             await SetCameraFeature(new CameraFeatureSettings { featureName = CameraFeatures.GestureMute, isOn = info.GestureEnablingStatus[CameraFeatures.GestureMute] });
-                        });
-                        task.Wait();
+                        }).Wait();
 
-                        var task1 = Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             await ShoulderSurfingFeatureHelper.SetShoulderSurfingEventNotify(info.IsShoulderSurfingOn, CpuGen.AlderLake);
-                        });
-                        task1.Wait();
+                        }).Wait();
                     }
                     catch (HsaClientException hsaException)
                     {

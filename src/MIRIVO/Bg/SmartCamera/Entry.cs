@@ -208,7 +208,7 @@ namespace MIRIVO.Bg.SmartCamera
                     });
                     // ContentType was checked to be bool above. True means snooze, and false means
                     // turn the reminder off.
-                    if ((dynamic)e.Content)
+                    if ((bool)e.Content)
                     {
                         // Cancel first because SetToastNotificationTimer only adds a handler to a
                         // timer that already exists. Cancelling makes a repeated snooze start a
