@@ -208,7 +208,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
             // Initialisation runs in three stages. Each stage starts only if the previous one
             // returned 0, and the result is the first nonzero state or the stage 3 state. Any
             // exception turns into -1; a broken HSA connection also tears down the RPC link.
-            Task<int> rt = Task.Run(async () =>
+            Task<int> initialization = Task.Run(async () =>
             {
                 try
                 {
@@ -249,7 +249,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
             });
             // The constructor blocks until all stages finish, so GetInstance does not return
             // before the SDK init attempt completes.
-            rt.Wait();
+            initialization.Wait();
         }
 
         protected async void SystemEvents_TimeChanged(object sender, EventArgs e)

@@ -240,15 +240,15 @@ namespace MIRIVO.Bg.SmartCamera.Model
             long res;
             if (onOff == 1)
             {
-                IntPtr test = Marshal.AllocHGlobal(standardIpuAcceptImageSize);
+                IntPtr unmanagedCopy = Marshal.AllocHGlobal(standardIpuAcceptImageSize);
                 try
                 {
-                    Marshal.Copy(nv12Img, 0, test, standardIpuAcceptImageSize);
+                    Marshal.Copy(nv12Img, 0, unmanagedCopy, standardIpuAcceptImageSize);
                     res = SetIpuBackgroundReplacement(onOff, nv12Img);
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(test);
+                    Marshal.FreeHGlobal(unmanagedCopy);
                 }
             }
             else

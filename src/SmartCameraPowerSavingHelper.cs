@@ -136,29 +136,29 @@ namespace MIRIVO.Bg.SmartCamera.Model
         /// <summary>
         /// Try set human presence
         /// </summary>
-        /// <param name="noReviewStorage">No review storage state</param>
+        /// <param name="turnOn">True turns it on; false takes the wanted state from storage</param>
         /// <returns></returns>
-        public static async Task<bool> TrySetHumanPresence(bool noReviewStorage)
+        public static async Task<bool> TrySetHumanPresence(bool turnOn)
         {
             try
             {
                 bool bret = false;
-                BgLoggingHelper.Log(string.Format("TrySetHumanPresence noReviewStorage 1= {0}", noReviewStorage), LoggingLevel.Normal);
-                // Despite its name, the flag is the wanted state: true forces on, and false means
-                // "derive from storage". For example, false with walk-away lock on yields true.
+                BgLoggingHelper.Log(string.Format("TrySetHumanPresence turnOn 1= {0}", turnOn), LoggingLevel.Normal);
+                // The flag is the wanted state: true forces on, and false means "derive from
+                // storage". For example, false with walk-away lock on yields true.
                 // Returns true only when a command was sent.
-                if (!noReviewStorage)
+                if (!turnOn)
                 {
                     // Only HsaClientException is caught here; other exceptions, including those
                     // from reading storage, reach the caller.
-                    noReviewStorage = ReviewHumanPresenceSupposedStatus();
-                    BgLoggingHelper.Log(string.Format("TrySetHumanPresence noReviewStorage 2= {0}", noReviewStorage), LoggingLevel.Normal);
+                    turnOn = ReviewHumanPresenceSupposedStatus();
+                    BgLoggingHelper.Log(string.Format("TrySetHumanPresence turnOn 2= {0}", turnOn), LoggingLevel.Normal);
                 }
 
-                if (_humanPresenceEnabling != noReviewStorage)
+                if (_humanPresenceEnabling != turnOn)
                 {
-                    await SmartCameraHelper.SetHumanPresenceOnOff(noReviewStorage);
-                    _humanPresenceEnabling = noReviewStorage;
+                    await SmartCameraHelper.SetHumanPresenceOnOff(turnOn);
+                    _humanPresenceEnabling = turnOn;
                     BgLoggingHelper.Log(string.Format("TrySetHumanPresence set Human Presence set to = {0}", _humanPresenceEnabling), LoggingLevel.Normal);
                     bret = true;
                 }
@@ -218,27 +218,27 @@ namespace MIRIVO.Bg.SmartCamera.Model
         /// <summary>
         /// Try set M1 start or stop
         /// </summary>
-        /// <param name="noReviewStorage">No review storage state</param>
+        /// <param name="turnOn">True turns it on; false takes the wanted state from storage</param>
         /// <returns></returns>
-        public static async Task<bool> TrySetM1StartOrStop(bool noReviewStorage)
+        public static async Task<bool> TrySetM1StartOrStop(bool turnOn)
         {
             bool bret = false;
-            BgLoggingHelper.Log(string.Format("TryM1Start noReviewStorage 1= {0}", noReviewStorage), LoggingLevel.Normal);
+            BgLoggingHelper.Log(string.Format("TryM1Start turnOn 1= {0}", turnOn), LoggingLevel.Normal);
             // Storage is read outside the try, so its exceptions reach the caller. The same flag
             // rule as TrySetHumanPresence applies.
-            if (!noReviewStorage)
+            if (!turnOn)
             {
-                noReviewStorage = ReviewM1SupposedToBeStartedOrStopped();
-                BgLoggingHelper.Log(string.Format("TryM1Start noReviewStorage 2= {0}", noReviewStorage), LoggingLevel.Normal);
+                turnOn = ReviewM1SupposedToBeStartedOrStopped();
+                BgLoggingHelper.Log(string.Format("TryM1Start turnOn 2= {0}", turnOn), LoggingLevel.Normal);
             }
 
             try
             {
-                if (_m1Status != noReviewStorage)
+                if (_m1Status != turnOn)
                 {
-                    if (noReviewStorage) await SmartCameraHelper.Start();
+                    if (turnOn) await SmartCameraHelper.Start();
                     else await SmartCameraHelper.Stop();
-                    _m1Status = noReviewStorage;
+                    _m1Status = turnOn;
                     BgLoggingHelper.Log(string.Format("TryM1Start set M1 status  set to = {0}", _m1Status), LoggingLevel.Normal);
                     bret = true;
                 }
@@ -265,17 +265,17 @@ namespace MIRIVO.Bg.SmartCamera.Model
         /// <summary>
         /// Try set context sensing service
         /// </summary>
-        /// <param name="noReviewStorage">No review storage state</param>
+        /// <param name="turnOn">True turns it on; false takes the wanted state from storage</param>
         /// <returns></returns>
-        public static async Task<bool> TrySetContextSensingServiceStatus(bool noReviewStorage)
+        public static async Task<bool> TrySetContextSensingServiceStatus(bool turnOn)
         {
             // Status is read only while the service name is unresolved. On later calls it stays 0,
             // so the branch rests on the wanted state, and WaitingIcssStatus reads the live
             // status.
             ulong serviceStatus = 0;
-            if (!noReviewStorage)
+            if (!turnOn)
             {
-                noReviewStorage = ReviewContextSensingServiceSupposedStatus();
+                turnOn = ReviewContextSensingServiceSupposedStatus();
             }
             try
             {
@@ -312,11 +312,11 @@ namespace MIRIVO.Bg.SmartCamera.Model
                     // This path also returns false. False means no change was confirmed, not
                     // necessarily a failure. True comes only after a start or stop whose follow-up
                     // wait saw the target state.
-                    if (noReviewStorage && serviceStatus == NTServiceStatus.ICSS_SERVICE_RUNNING)
+                    if (turnOn && serviceStatus == NTServiceStatus.ICSS_SERVICE_RUNNING)
                     {
                         BgLoggingHelper.Log(string.Format("{0} already {1}, bypass", _contextSensingServiceName, serviceStatus), LoggingLevel.Normal);
                     }
-                    else if (noReviewStorage && serviceStatus != NTServiceStatus.ICSS_SERVICE_RUNNING)
+                    else if (turnOn && serviceStatus != NTServiceStatus.ICSS_SERVICE_RUNNING)
                     {
                         // Bypass happens only if RUNNING is seen on the very first poll. Starting
                         // proceeds on status 7 or STOPPED. At 6000 ms in 500 ms steps this polls

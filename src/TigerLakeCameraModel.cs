@@ -36,7 +36,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
             // The async calls run inside Task.Run so the constructor can block on them without
             // their continuations needing the calling thread. The constructor does not return
             // until initialization has finished or failed.
-            Task<int> t2 = Task.Run(async () =>
+            Task<int> initialization = Task.Run(async () =>
             {
                 try
                 {
@@ -66,7 +66,7 @@ namespace MIRIVO.Bg.SmartCamera.Model
                     return -1;
                 }
             });
-            t2.Wait();
+            initialization.Wait();
             BgLoggingHelper.Log($"init smart camera SDK stage1State: {stage1State}", LoggingLevel.Info);
             BgLoggingHelper.Log($"init smart camera SDK stage2State: {stage2State}", LoggingLevel.Info);
         }
@@ -98,8 +98,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 // but not forwarded.
                 if (_connection != null)
                 {
-                    var successful = _connection.AppServiceConnection.SendMessageAsync(CryptographyHelper.EncryptCommand("CameraFeature.CameraShutterDoorChangedRequest", bool.TrueString, _publicKey));
-                    successful.Completed += (e, s) =>
+                    var operation = _connection.AppServiceConnection.SendMessageAsync(CryptographyHelper.EncryptCommand("CameraFeature.CameraShutterDoorChangedRequest", bool.TrueString, _publicKey));
+                    operation.Completed += (e, s) =>
                     {
                         {
                             return;
@@ -112,8 +112,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 await SmartCameraPowerSavingHelper.SetHumanPresence(false);
                 if (_connection != null)
                 {
-                    var successful = _connection.AppServiceConnection.SendMessageAsync(CryptographyHelper.EncryptCommand("CameraFeature.CameraShutterDoorChangedRequest", bool.FalseString, _publicKey));
-                    successful.Completed += (e, s) =>
+                    var operation = _connection.AppServiceConnection.SendMessageAsync(CryptographyHelper.EncryptCommand("CameraFeature.CameraShutterDoorChangedRequest", bool.FalseString, _publicKey));
+                    operation.Completed += (e, s) =>
                     {
                         {
                             return;
@@ -255,9 +255,9 @@ namespace MIRIVO.Bg.SmartCamera.Model
             try
             {
                 // Custom triggers are disabled before anything is stopped.
-                var StorageInfo = SmartCameraStorageDataHelper.GetStorageInfo();
-                StorageInfo.AllowCustomTrigger = false;
-                SmartCameraStorageDataHelper.SetStorageInfo(StorageInfo);
+                var storageInfo = SmartCameraStorageDataHelper.GetStorageInfo();
+                storageInfo.AllowCustomTrigger = false;
+                SmartCameraStorageDataHelper.SetStorageInfo(storageInfo);
                 // Accumulated time is saved and shoulder surfing is turned off before Stop. Other
                 // features are left as they are and are reapplied by RecoverAllSettings on resume.
                 await SmartCameraHelper.SaveAccumulatedTime();

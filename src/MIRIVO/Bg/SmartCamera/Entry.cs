@@ -86,7 +86,7 @@ namespace MIRIVO.Bg.SmartCamera
                 SysPipeClientBackgroundApp.OnCommandReceived += SysPipeClientBackgroundApp_OnCommandReceived;
                 // Promotion is set up only on these platforms and only when both helpers allow it.
                 // Otherwise _highlightNotification stays null.
-                if (isFrozone() && HighlightRecordHelper.ShouldTheFeatureBePromoted(FeatureName.IdShoulderSurfing) && HighlightByNotificationHelper.AbleToPromoteByNotification(FeatureName.IdShoulderSurfing))
+                if (IsPromotionPlatform() && HighlightRecordHelper.ShouldTheFeatureBePromoted(FeatureName.IdShoulderSurfing) && HighlightByNotificationHelper.AbleToPromoteByNotification(FeatureName.IdShoulderSurfing))
                 {
                     BgLoggingHelper.Log("MIRIVO.Bg.SmartCamera.Entry set a HighlightByNotificationHelper", LoggingLevel.Debug);
                     _highlightNotification = new HighlightByNotificationHelper();
@@ -111,7 +111,7 @@ namespace MIRIVO.Bg.SmartCamera
         /// <summary>
         /// True for the Frozone, Houston and Mordor platforms.
         /// </summary>
-        private bool isFrozone()
+        private bool IsPromotionPlatform()
         {
             var platform = GetPlatformHelper.SsidToPlatform(GetDeviceFeatureHelper.Ssid);
             return platform == Platform.Frozone || platform == Platform.Houston || platform == Platform.Mordor;
