@@ -360,12 +360,12 @@ namespace MIRIVO.Bg.SmartCamera.Model
                 // off.
                 await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SaveAccumulatedTime();
                 var storageInfo = SmartCameraStorageDataHelper.GetStorageInfo();
-                // Custom triggers are blocked while the session is locked or logged out, and this
-                // is persisted before the camera is shut down.
+                // Custom triggers are blocked while the user is locked or logged out, and this is
+                // persisted before the camera is shut down.
                 storageInfo.AllowCustomTrigger = false;
                 SmartCameraStorageDataHelper.SetStorageInfo(storageInfo);
-                // A mask of 0 with no callback turns off all gesture notifications for the locked
-                // session without changing the stored gesture switches.
+                // A mask of 0 with no callback turns off all gesture notifications while locked,
+                // without changing the stored gesture switches.
                 var result = await Ixvevo.Bridge.Client.SDKs.SmartCameraSdk.SmartCameraHelper.SetGestureEnablingNotify(0, null);
                 if (ErrorParser.ServiceApplicationErrorCode(result.Status) ==
                     (ulong)SmartCameraErrors.ConnectionBroken)

@@ -24,8 +24,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
         };
 
         /// <summary>
-        /// Equal to 1920 x 1080 x 3 / 2, the NV12 size of a full HD frame. Only images of exactly
-        /// that size fill the copy in ReplaceBackground.
+        /// Equal to 1280 x 720 x 3 / 2, the NV12 size of an HD frame: the copy in ReplaceBackground
+        /// takes that many bytes from the front of the full HD image.
         /// </summary>
         private const int standardIpuAcceptImageSize = 1382400;
 
@@ -232,8 +232,8 @@ namespace MIRIVO.Bg.SmartCamera.Model
 
         /// <summary>
         /// The native call always receives the managed array. The unmanaged copy is made and freed
-        /// around it, and Marshal.Copy throws if the array is shorter than the full HD NV12 size;
-        /// the copy is freed then too.
+        /// around it, and Marshal.Copy throws if the array is shorter than
+        /// standardIpuAcceptImageSize; the copy is freed then too.
         /// </summary>
         private static long ReplaceBackground(uint onOff, byte[] nv12Img)
         {
